@@ -22,7 +22,7 @@ internal class Program
 
         if (string.IsNullOrWhiteSpace(pipeName) || string.IsNullOrWhiteSpace(expectedToken))
         {
-            Log("Argumentos invÃ¡lidos. Uso: Optimizador.Broker --pipe <nombre> --token <token> [--client-sid <sid>]");
+            Log("Argumentos inválidos. Uso: Optimizador.Broker --pipe <nombre> --token <token> [--client-sid <sid>]");
             // Exit codes: 2 for bad arguments, 3 when the connection fails, 0 after a normal
             // session.
             return 2;
@@ -87,8 +87,8 @@ internal class Program
                     {
                         // This uses None so the rejection is still written even if a shutdown is
                         // pending. The session then ends after one failed auth.
-                        await Send(Error(request.Id, "Token de autenticaciÃ³n invÃ¡lido."), CancellationToken.None).ConfigureAwait(false);
-                        Log("AutenticaciÃ³n rechazada.");
+                        await Send(Error(request.Id, "Token de autenticación inválido."), CancellationToken.None).ConfigureAwait(false);
+                        Log("Autenticación rechazada.");
                         break;
                     }
                     authenticated = true;
@@ -109,7 +109,7 @@ internal class Program
                 {
                     // Any method sent before a successful auth gets this error and closes the
                     // session.
-                    await Send(Error(request.Id, "El cliente no estÃ¡ autenticado."), CancellationToken.None).ConfigureAwait(false);
+                    await Send(Error(request.Id, "El cliente no está autenticado."), CancellationToken.None).ConfigureAwait(false);
                     break;
                 }
 
@@ -149,7 +149,7 @@ internal class Program
         }
         catch (Exception ex)
         {
-            Log("Error en la sesiÃ³n: " + ex.Message);
+            Log("Error en la sesión: " + ex.Message);
         }
         finally
         {
@@ -256,7 +256,7 @@ internal class Program
                     return Ok(request.Id, new { stopped = true });
 
                 default:
-                    return Error(request.Id, "MÃ©todo desconocido: " + request.Method);
+                    return Error(request.Id, "Método desconocido: " + request.Method);
             }
         }
 
