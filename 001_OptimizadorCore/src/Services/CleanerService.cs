@@ -229,11 +229,8 @@ public sealed class CleanerService
                     switch (target.Kind)
                     {
                         case CleanTargetKind.RecycleBin:
-                            if (cutoff is null)
-                            {
-                                var (_, recycleFiles) = RecycleBinService.Query();
-                                totalUnits += recycleFiles;
-                            }
+                            // CleanRecycleBin calls reporter.Add once, however many items the bin holds.
+                            if (cutoff is null) totalUnits++;
                             break;
                         case CleanTargetKind.DirectoryContents:
                             // The units counted here must match how many times the cleaning phase
@@ -386,12 +383,12 @@ public sealed class CleanerService
             try
             {
                 // Progreso en vivo: cada archivo aporta su ruta y sus bytes a la barra (con throttling),
-                // sumados a lo que el reporter ya llevaba contado.
+                // sumados a lo que el reporter ya llevaba contado. Al terminar se fija base + carpeta, sin sumarla otra vez.
                 var baseBytes = reporter.Bytes;
                 var baseFiles = reporter.Files;
                 long bytes = FileScanner.MeasureDirectory(directory, target.Exclude, out var files, cancellationToken,
                     (b, count, path) => reporter.Tick(baseFiles + count, baseBytes + b, path), cutoffUtc);
-                reporter.Add(bytes, files);
+                reporter.Tick(baseFiles + files, baseBytes + bytes, directory);
                 if (bytes == 0 && files == 0)
                 {
                     continue;
