@@ -38,13 +38,14 @@ public sealed partial class ReportPage : Page
         }
     }
 
-    private async void OnSaveClick(object sender, RoutedEventArgs e)
+    private void OnSaveClick(object sender, RoutedEventArgs e)
     {
         SaveButton.IsEnabled = false;
         try
         {
-            // Save runs off the UI thread, and a null path means there is no generated report yet.
-            var path = await Task.Run(() => ViewModel.Save());
+            // Save runs on the UI thread because it sets bound properties, and a null path means
+            // there is no generated report yet.
+            var path = ViewModel.Save();
             if (path is null)
                 ViewModel.StatusText = "Genera el reporte antes de guardarlo.";
         }
