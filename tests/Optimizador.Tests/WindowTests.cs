@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Text.Json;
-using Microsoft.Win32;
 using Optimizador.App.Services;
 using Optimizador.App.ViewModels;
 using Optimizador.Core.Models;
@@ -33,9 +32,6 @@ public sealed class WindowTests
     public async Task Informe_GeneratesTheSections_AndSavesThemToTheDesktop()
     {
         Assert.SkipUnless(OperatingSystem.IsWindows(), "Necesita Windows (o Wine).");
-        // Under Wine, System.Management (the report's WMI sections) hangs at random, and can take
-        // later COM calls in this process with it, such as the broker's ShellExecute.
-        Assert.SkipWhen(Registry.LocalMachine.OpenSubKey(@"Software\Wine") is not null, "WMI se cuelga bajo Wine.");
         Assert.Null(new ReportViewModel().Save());
         var report = new ReportViewModel();
 
