@@ -63,8 +63,9 @@ public sealed class CleaningTests
         Assert.Equal(before, vm.StatusText);
 
         // Only user-temp: the other Low categories are real system folders outside Wine.
-        var result = await vm.CleanAsync(["user-temp"], false, 1);
+        var result = await vm.CleanAsync(["user-temp"], true, 1);
         Assert.NotNull(result);
+        Assert.False(string.IsNullOrEmpty(result.RestorePointMessage)); // under Wine, no WMI: not created, and the clean goes on
         Assert.Equal(1500, result.FreedBytes);
         Assert.Equal(2, result.DeletedFiles);
         Assert.All(old, file => Assert.False(File.Exists(file)));
@@ -78,6 +79,7 @@ public sealed class CleaningTests
         Assert.Equal(Format.JournalAction(JournalAction.Clean), row.ActionText);
         Assert.Equal("Limpieza: 1.46 KB liberados (solo > 1 días)", row.Summary.Replace(',', '.'));
         Assert.Equal(Format.Bytes(1500), row.FreedText);
+        Assert.Equal(Format.JournalAction(JournalAction.RestorePoint), history.Entries[1].ActionText);
         Directory.Delete(folder, recursive: true);
     }
 
