@@ -82,6 +82,7 @@ public sealed class MaintenanceTests
     public async Task ToolThatCannotStartFailsAndReenablesTheActions()
     {
         Assert.SkipUnless(OperatingSystem.IsWindows(), "Necesita Windows (o Wine).");
+        Assert.SkipWhen(File.Exists(Path.Combine(Environment.SystemDirectory, "sfc.exe")), "sfc existe aquí (Windows real): no se lanza un análisis de 30 minutos.");
         var vm = new MaintenanceViewModel();
         await vm.LoadAsync();
 
