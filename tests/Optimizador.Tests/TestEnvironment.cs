@@ -45,6 +45,7 @@ internal static class StartupHook
 {
     public static void Initialize()
     {
+        if (!OperatingSystem.IsWindows()) return;
         var thread = new Thread(() => { try { _ = ManagementPath.DefaultPath; } catch { } });
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
