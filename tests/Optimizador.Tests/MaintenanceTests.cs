@@ -55,7 +55,7 @@ public sealed class MaintenanceTests
         foreach (var (path, name, value) in BestPerformance)
         {
             Assert.Equal(value, Read(path, name));
-            Assert.Contains($@"HKCU\{path}\{name} = {value}", vm.OutputText);
+            Assert.Single(vm.OutputText.Split(Environment.NewLine), line => line == $@"· HKCU\{path}\{name} = {value}");
         }
         var backupText = File.ReadAllText(AppPaths.VisualEffectsBackupFile);
         var backup = JsonSerializer.Deserialize<VisualEffectsBackup>(backupText, JsonDefaults.Pretty)!;

@@ -89,13 +89,13 @@ public sealed class MaintenanceService
         switch (action.Id)
         {
             case "visual-performance":
-                ApplyVisual(result, _visualEffects.Apply(false), "Efectos visuales desactivados.", progress);
+                ApplyVisual(result, _visualEffects.Apply(false), "Efectos visuales desactivados.");
                 break;
             case "visual-appearance":
-                ApplyVisual(result, _visualEffects.Apply(true), "Efectos visuales activados.", progress);
+                ApplyVisual(result, _visualEffects.Apply(true), "Efectos visuales activados.");
                 break;
             case "visual-restore":
-                ApplyVisual(result, _visualEffects.Restore(), "Efectos visuales restaurados.", progress);
+                ApplyVisual(result, _visualEffects.Restore(), "Efectos visuales restaurados.");
                 break;
             case "sfc":
                 // sfc writes UTF-16 when its output is redirected.
@@ -119,13 +119,8 @@ public sealed class MaintenanceService
         return result;
     }
 
-    private static void ApplyVisual(MaintenanceResult result, VisualEffectsResult visual, string done, IProgress<MaintenanceProgress>? progress)
+    private static void ApplyVisual(MaintenanceResult result, VisualEffectsResult visual, string done)
     {
-        foreach (var change in visual.Changes)
-        {
-            progress?.Report(new MaintenanceProgress { Stage = "change", Line = change });
-        }
-
         result.Changes.AddRange(visual.Changes);
         result.Errors.AddRange(visual.Errors);
         if (visual.BackupPath is not null && File.Exists(visual.BackupPath))
