@@ -144,6 +144,27 @@ public class BrokerTests
         File.Delete(report.SavedPath!);
     }
 
+    private sealed class CancelOnReport<T>(CancellationTokenSource source) : IProgress<T>
+    {
+        public void Report(T value) => source.Cancel();
+    }
+
+    [Fact]
+    public async Task BrokerClient_DropsThePipeOfACancelledCall()
+    {
+        Assert.SkipUnless(OperatingSystem.IsWindows(), "Necesita Windows (o Wine).");
+
+        await using var client = new BrokerClient();
+        Assert.True(await client.ConnectAsync(), client.LastError);
+        // Cancelled at its first progress frame: the rest of the scan's frames must not reach a later call.
+        using var cancel = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.CallWithProgressAsync<ScanResult, ScanProgress>(
+            "scan", new ScanRequest { CategoryIds = ["user-temp"] }, new CancelOnReport<ScanProgress>(cancel), cancel.Token));
+        Assert.False(client.IsConnected);
+        Assert.True(await client.ConnectAsync(), client.LastError);
+        Assert.NotEmpty(await client.CallAsync<List<CleanCategoryInfo>>("rules.list"));
+    }
+
     [Fact]
     public async Task BrokerClient_DisposeShutsTheBrokerDown()
     {

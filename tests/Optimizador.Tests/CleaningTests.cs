@@ -97,7 +97,7 @@ public sealed class CleaningTests
         }
 
         var dirFiles = new[] { Write(@"dir\a.tmp", 100), Write(@"dir\sub\b.tmp", 200) };
-        var kept = Write(@"dir\keep.log", 50);
+        var kept = new[] { Write(@"dir\keep.log", 50), Write(@"dir\sub\keep.log", 60) };
         var db = Write(@"glob\x.db", 300);
         var notMatching = new[] { Write(@"glob\y.txt", 40), Write(@"glob\deeper\z.db", 70) };
         string[] protectedPaths = [@"%WINDIR%", @"%WINDIR%\System32", "%ProgramFiles%", "%USERPROFILE%", @"%USERPROFILE%\..", @"%SystemDrive%\"];
@@ -121,12 +121,12 @@ public sealed class CleaningTests
         var dry = await cleaner.CleanAsync(new CleanRequest { CategoryIds = ["dir", "glob", "system"], DryRun = true }, null, ct);
         Assert.Equal(600, dry.FreedBytes);
         Assert.Equal(protectedPaths.Length, dry.Errors.Count(e => e.StartsWith("Ruta protegida omitida: ")));
-        Assert.All(dirFiles.Append(kept).Append(db), file => Assert.True(File.Exists(file)));
+        Assert.All(dirFiles.Concat(kept).Append(db), file => Assert.True(File.Exists(file)));
 
         var real = await cleaner.CleanAsync(new CleanRequest { CategoryIds = ["DIR", "glob"] }, null, ct);
         Assert.Equal(600, real.FreedBytes);
         Assert.All(dirFiles.Append(db), file => Assert.False(File.Exists(file)));
-        Assert.All(notMatching.Append(kept), file => Assert.True(File.Exists(file)));
+        Assert.All(notMatching.Concat(kept), file => Assert.True(File.Exists(file)));
 
         var none = await Assert.ThrowsAsync<InvalidOperationException>(() => cleaner.CleanAsync(new CleanRequest(), null, ct));
         Assert.Equal("No se seleccionó ninguna categoría para limpiar.", none.Message);

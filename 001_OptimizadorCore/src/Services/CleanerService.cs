@@ -583,9 +583,9 @@ public sealed class CleanerService
                     FileScanner.ClearReadOnly(entry);
                     if (Directory.Exists(entry))
                     {
-                        // A recursive delete removes the whole subtree. If any file inside is
-                        // locked, the call throws and the whole entry counts as one failure.
-                        Directory.Delete(entry, recursive: true);
+                        // The whole subtree is deleted but what matches an exclusion. If any file
+                        // inside is locked, the call throws and the whole entry counts as one failure.
+                        DeleteDirectory(entry, target.Exclude);
                     }
                     else
                     {
@@ -764,6 +764,26 @@ public sealed class CleanerService
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Deletes <paramref name="directory"/> recursively except the files and folders that match an
+    /// exclusion, which stay with the folders that hold them. A link is removed, not followed.
+    /// </summary>
+    private static void DeleteDirectory(string directory, IReadOnlyCollection<string> exclusions)
+    {
+        if (new DirectoryInfo(directory).LinkTarget is null)
+        {
+            foreach (var entry in Directory.EnumerateFileSystemEntries(directory).Where(e => !PathRules.IsExcluded(e, exclusions)).ToList())
+            {
+                if (Directory.Exists(entry)) DeleteDirectory(entry, exclusions);
+                else File.Delete(entry);
+            }
+
+            if (Directory.EnumerateFileSystemEntries(directory).Any()) return;
+        }
+
+        Directory.Delete(directory);
     }
 
     private static (long bytes, int files) MeasureEntry(string path, IReadOnlyCollection<string> exclusions, CancellationToken cancellationToken)

@@ -83,6 +83,7 @@ public sealed class BrokerClient : IAsyncDisposable
 
             try
             {
+                _process?.Dispose();
                 _process = Process.Start(startInfo);
             }
             catch (Win32Exception exception) when (exception.NativeErrorCode == 1223)
@@ -250,6 +251,13 @@ public sealed class BrokerClient : IAsyncDisposable
                     ?? throw new BrokerException("Respuesta vacía del broker.");
             }
         }
+        catch (OperationCanceledException)
+        {
+            // A cancelled exchange may leave its reply, or part of a frame, on the pipe, so the
+            // pipe is thrown away like after a transport error.
+            DisposePipe();
+            throw;
+        }
         catch (Exception exception) when (exception is IOException or ObjectDisposedException or InvalidOperationException)
         {
             // Transport errors throw away the pipe, so later calls fail fast as not connected and
@@ -339,6 +347,13 @@ public sealed class BrokerClient : IAsyncDisposable
             return data.Deserialize<T>(JsonDefaults.Compact)
                 ?? throw new BrokerException("Respuesta vacía del broker.");
         }
+        catch (OperationCanceledException)
+        {
+            // A cancelled exchange may leave its reply, or part of a frame, on the pipe, so the
+            // pipe is thrown away like after a transport error.
+            DisposePipe();
+            throw;
+        }
         catch (Exception exception) when (exception is IOException or ObjectDisposedException or InvalidOperationException)
         {
             DisposePipe();
@@ -365,13 +380,13 @@ public sealed class BrokerClient : IAsyncDisposable
 
     private static NamedPipeServerStream CreatePipeServer(string pipeName)
     {
-        // Pipe access is granted to authenticated users, SYSTEM and the current user. The elevated
-        // helper must be able to open it as a client.
+        // Pipe access is granted to administrators, SYSTEM and the current user, so no other local
+        // user can connect first. The elevated helper must be able to open it as a client.
         PipeSecurity security = new();
-        // Usuarios autenticados y SYSTEM, más una regla explícita para el SID del
+        // Administradores y SYSTEM, más una regla explícita para el SID del
         // usuario actual.
         security.AddAccessRule(new PipeAccessRule(
-            new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
+            new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
             PipeAccessRights.FullControl,
             AccessControlType.Allow));
         security.AddAccessRule(new PipeAccessRule(

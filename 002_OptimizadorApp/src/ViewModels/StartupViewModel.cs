@@ -68,7 +68,7 @@ public partial class StartupViewModel : ObservableObject
 }
 
 /// <summary>Fila mostrable de un elemento de inicio.</summary>
-public sealed class StartupItemViewModel
+public sealed partial class StartupItemViewModel : ObservableObject
 {
     public StartupItemViewModel(StartupItem model)
     {
@@ -90,8 +90,9 @@ public sealed class StartupItemViewModel
     public string ElevationText => Model.RequiresElevation ? "Requiere admin" : string.Empty;
 
     /// <summary>
-    /// Plain setters raise no change notification, so the view is not told when these change.
+    /// IsEnabled notifies the view, so the switch shows the state the service returned. IsUpdating
+    /// is a plain setter that raises no change notification.
     /// </summary>
-    public bool IsEnabled { get; set; }
+    [ObservableProperty] private bool _isEnabled;
     public bool IsUpdating { get; set; }
 }

@@ -60,6 +60,12 @@ public sealed partial class DashboardPage : Page
         {
             await ViewModel.ConnectAsync();
         }
+        catch (Exception ex)
+        {
+            // A failed attempt is shown in the broker status line instead of escaping the async
+            // void handler.
+            ViewModel.BrokerText = ex.Message;
+        }
         finally
         {
             ConnectButton.IsEnabled = true;
